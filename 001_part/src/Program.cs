@@ -133,7 +133,7 @@ internal static class Program
                 try
                 {
                     IntPtr h = pr.MainWindowHandle;
-                    if (h != IntPtr.Zero && (pr.MainWindowTitle.StartsWith("Turvex", StringComparison.OrdinalIgnoreCase) ||
+                    if (h != IntPtr.Zero && (pr.MainWindowTitle.StartsWith("Lorsatia", StringComparison.OrdinalIgnoreCase) ||
                                              pr.MainWindowTitle.StartsWith("Obbera Clean", StringComparison.OrdinalIgnoreCase)))
                     {
                         // 9 is SW_RESTORE, which un-minimizes the window before it is focused.
