@@ -1,7 +1,8 @@
 # Lorsatia's main window: the junk in each location and in all, a scan, a cleanup that says what it
 # freed, and the history of cleanups. Lorsatia.exe unpacks it and starts it with -STA, which WPF needs.
 . (Join-Path $PSScriptRoot 'CleanerCore.ps1')
-# Without WPF (PowerShell 7 on Linux) the script ends here.
+# Without WPF (PowerShell 7 on Linux) the script ends here: the rethrow ends the whole script, where
+# Add-Type's own error would end only this line.
 try { Add-Type -AssemblyName PresentationFramework, PresentationCore, WindowsBase } catch { throw }
 
 # Held while the window is up: the launcher waits for it, and brings this window forward rather than

@@ -1,7 +1,8 @@
 # Lorsatia's desktop widget: a small window above the others with the junk total and a button that
 # opens the app. Lorsatia.exe /widget starts it, at sign-in too through Setup's Run entry.
 . (Join-Path $PSScriptRoot 'CleanerCore.ps1')
-# Without WPF (PowerShell 7 on Linux) the script ends here.
+# Without WPF (PowerShell 7 on Linux) the script ends here: the rethrow ends the whole script, where
+# Add-Type's own error would end only this line.
 try { Add-Type -AssemblyName PresentationFramework, PresentationCore, WindowsBase } catch { throw }
 
 # Held while the widget is open; Setup looks for it before it replaces or removes Lorsatia.exe.
