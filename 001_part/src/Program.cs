@@ -107,6 +107,9 @@ internal static class Program
         }
         catch (Exception ex)
         {
+            // Free the launch guard before the modal box, so other launches do not wait on a
+            // launch that has already failed.
+            if (launchGuard != null) { launchGuard.ReleaseMutex(); launchGuard.Dispose(); }
             MessageBox.Show("Turvex could not start:\n\n" + ex.Message, "Turvex",
                 MessageBoxButtons.OK, MessageBoxIcon.Error);
             return 1;
