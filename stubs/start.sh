@@ -4,4 +4,4 @@
 # backslashes and all, so a link under that name points at the stand-in.
 cd "$(dirname "$(readlink -f "$0")")"
 ln -sf 'WindowsPowerShell/v1.0/powershell.exe' 'WindowsPowerShell\v1.0\powershell.exe'
-exec mono ../001_part/bin/Debug/net48/Lorsatia.exe "$@"
+exec mono ../Lorsatia/bin/Debug/net48/Lorsatia.exe "$@"

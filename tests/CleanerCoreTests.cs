@@ -13,7 +13,7 @@ public class CleanerCoreTests
         Directory.CreateDirectory(app);
         Directory.CreateDirectory(Path.Combine(temp, "sub", "deeper"));
         Directory.CreateDirectory(windir); // without a Temp folder
-        File.Copy(Repo.File("001_part", "src", "CleanerCore.ps1"), Path.Combine(app, "CleanerCore.ps1"));
+        File.Copy(Repo.File("Lorsatia", "src", "CleanerCore.ps1"), Path.Combine(app, "CleanerCore.ps1"));
         File.WriteAllBytes(Path.Combine(temp, "a.tmp"), new byte[1000]);
         File.WriteAllBytes(Path.Combine(temp, "sub", "deeper", "b.tmp"), new byte[2000]);
         // Like an older version's log that Setup merged in: near the app's own lines, but not one.

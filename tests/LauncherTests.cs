@@ -19,14 +19,14 @@ public class LauncherTests
         File.WriteAllText(fake, "#!/bin/sh\n{ echo \"$*\"; pwd; echo \"$PCCLEANER_EXE\"; } > '" + record + "'\n");
         File.SetUnixFileMode(fake, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         File.CreateSymbolicLink(Path.Combine(cwd, @"WindowsPowerShell\v1.0\powershell.exe"), fake);
-        string exe = Repo.Built("001_part", "Lorsatia.exe");
+        string exe = Repo.Built("Lorsatia", "Lorsatia.exe");
         Dictionary<string, string> env = new Dictionary<string, string> { ["HOME"] = home, ["XDG_DATA_HOME"] = null };
         string app = Path.Combine(home, ".local", "share", "ObberaClean", "app");
 
         var run = Repo.Run("mono", cwd, env, exe);
         Assert.True(run.ExitCode == 0, run.Output);
         foreach (string name in Unpacked)
-            Assert.Equal(File.ReadAllBytes(Repo.File("001_part", "src", name)), File.ReadAllBytes(Path.Combine(app, name)));
+            Assert.Equal(File.ReadAllBytes(Repo.File("Lorsatia", "src", name)), File.ReadAllBytes(Path.Combine(app, name)));
         string[] started = File.ReadAllLines(record);
         Assert.Contains(" -STA ", started[0]);
         Assert.EndsWith(" -File " + Path.Combine(app, "PCCleaner.ps1"), started[0]);
@@ -38,7 +38,7 @@ public class LauncherTests
         File.WriteAllText(core, "changed");
         run = Repo.Run("mono", cwd, env, exe, "/widget");
         Assert.True(run.ExitCode == 0, run.Output);
-        Assert.Equal(File.ReadAllBytes(Repo.File("001_part", "src", "CleanerCore.ps1")), File.ReadAllBytes(core));
+        Assert.Equal(File.ReadAllBytes(Repo.File("Lorsatia", "src", "CleanerCore.ps1")), File.ReadAllBytes(core));
         Assert.EndsWith(" -File " + Path.Combine(app, "Widget.ps1"), File.ReadAllLines(record)[0]);
     }
 }

@@ -38,7 +38,7 @@ internal static class Repo
     private static string FindRoot()
     {
         DirectoryInfo d = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!Directory.Exists(Path.Combine(d.FullName, "001_part"))) d = d.Parent;
+        while (!Directory.Exists(Path.Combine(d.FullName, "Lorsatia"))) d = d.Parent;
         return d.FullName;
     }
 }

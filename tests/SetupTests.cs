@@ -12,7 +12,7 @@ public class SetupTests
     [Fact]
     public void CarriesItsResourcesAndAWindowWithEveryElementItLooksUp()
     {
-        Assembly setup = new AssemblyLoadContext("setup", true).LoadFromAssemblyPath(Repo.Built("002_part", "Setup.exe"));
+        Assembly setup = new AssemblyLoadContext("setup", true).LoadFromAssemblyPath(Repo.Built("Setup", "Setup.exe"));
         byte[] Resource(string name)
         {
             using (Stream s = setup.GetManifestResourceStream(name))
@@ -23,10 +23,10 @@ public class SetupTests
                 return ms.ToArray();
             }
         }
-        Assert.Equal(File.ReadAllBytes(Repo.Built("001_part", "Lorsatia.exe")), Resource("app.exe"));
-        Assert.Equal(File.ReadAllBytes(Repo.File("001_part", "src", "app.ico")), Resource("app.ico"));
-        Assert.Equal(File.ReadAllBytes(Repo.File("002_part", "src", "logo.png")), Resource("logo.png"));
-        Assert.Equal(File.ReadAllBytes(Repo.File("002_part", "src", "setup-bg.jpg")), Resource("setup-bg.jpg"));
+        Assert.Equal(File.ReadAllBytes(Repo.Built("Lorsatia", "Lorsatia.exe")), Resource("app.exe"));
+        Assert.Equal(File.ReadAllBytes(Repo.File("Lorsatia", "src", "app.ico")), Resource("app.ico"));
+        Assert.Equal(File.ReadAllBytes(Repo.File("Setup", "src", "logo.png")), Resource("logo.png"));
+        Assert.Equal(File.ReadAllBytes(Repo.File("Setup", "src", "setup-bg.jpg")), Resource("setup-bg.jpg"));
 
         XDocument xaml = XDocument.Load(new MemoryStream(Resource("Setup.xaml")));
         XNamespace x = "http://schemas.microsoft.com/winfx/2006/xaml";
@@ -36,7 +36,7 @@ public class SetupTests
             .ToDictionary(e => e.Attribute(x + "Name").Value, e => e.Name.LocalName);
 
         // Setup.cs's Get<T>("name"), and the names that SetStep and Show put together.
-        List<(string Type, string Name)> lookups = Regex.Matches(File.ReadAllText(Repo.File("002_part", "src", "Setup.cs")), @"Get<(\w+)>\(""(\w+)""\)")
+        List<(string Type, string Name)> lookups = Regex.Matches(File.ReadAllText(Repo.File("Setup", "src", "Setup.cs")), @"Get<(\w+)>\(""(\w+)""\)")
             .Select(m => (m.Groups[1].Value, m.Groups[2].Value)).ToList();
         for (int i = 1; i <= 4; i++)
         {
