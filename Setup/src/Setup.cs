@@ -164,7 +164,7 @@ static class Setup
         win = (Window)XamlReader.Load(Res("Setup.xaml"));
         // The icon and background photo are optional, but the logo is not guarded, so a bad logo
         // stops setup.
-        try { win.Icon = (ImageSource)BitmapFrame.Create(Res("app.ico")); } catch { }
+        try { win.Icon = BitmapFrame.Create(Res("app.ico")); } catch { }
         BitmapImage logo = new BitmapImage();
         // OnLoad reads the whole stream during EndInit.
         logo.BeginInit(); logo.StreamSource = Res("logo.png"); logo.CacheOption = BitmapCacheOption.OnLoad; logo.EndInit();
