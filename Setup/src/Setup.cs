@@ -525,15 +525,15 @@ static class Setup
             // With false, a missing legacy entry does not throw.
             Registry.CurrentUser.DeleteSubKeyTree(LegacyRegKey, false);
 
-            string lad = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-            string old = Path.Combine(lad, "PCCleaner"), oldApp = Path.Combine(old, "app");
+            string localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            string old = Path.Combine(localAppData, "PCCleaner"), oldApp = Path.Combine(old, "app");
             if (Directory.Exists(oldApp))
             {
-                string tempLog = Path.Combine(oldApp, "cleanup-log.txt");
-                string newApp = Path.Combine(lad, "ObberaClean", "app"); string newLog = Path.Combine(newApp, "cleanup-log.txt"); // merge, don't overwrite history
+                string oldLog = Path.Combine(oldApp, "cleanup-log.txt");
+                string newApp = Path.Combine(localAppData, "ObberaClean", "app"); string newLog = Path.Combine(newApp, "cleanup-log.txt"); // merge, don't overwrite history
                 // If a history file already exists, the old text is appended to it; otherwise the
                 // old file is copied over as the new one.
-                if (File.Exists(tempLog)) { Directory.CreateDirectory(newApp); if (File.Exists(newLog)) File.AppendAllText(newLog, File.ReadAllText(tempLog)); else File.Copy(tempLog, newLog); }
+                if (File.Exists(oldLog)) { Directory.CreateDirectory(newApp); if (File.Exists(newLog)) File.AppendAllText(newLog, File.ReadAllText(oldLog)); else File.Copy(oldLog, newLog); }
                 // Every file left in the old app folder goes, including the log, which was merged
                 // just above.
                 foreach (string f in Directory.GetFiles(oldApp)) DeleteFile(f);
@@ -567,8 +567,8 @@ static class Setup
 
             // Leaving the cleanup log behind is the usual case -- it's counted history, not app data.
             // Only remove it if that extra step was ticked, then take its folder away once nothing is left.
-            string lad = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-            string dataDir = Path.Combine(lad, "ObberaClean");
+            string localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            string dataDir = Path.Combine(localAppData, "ObberaClean");
             string appDir = Path.Combine(dataDir, "app");
             if (Directory.Exists(appDir))
             {
